@@ -60,12 +60,12 @@ namespace MIVELIA.StandaloneInstaller
 
                     if (onProgress != null) onProgress(3, "Đang chuẩn bị trích xuất tệp...");
 
-                    string targetDirFull = targetDir.TrimEnd('\\') + "\\";
+                    string targetDirFull = targetDir.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
                     foreach (ZipArchiveEntry entry in archive.Entries)
                     {
                         currentEntry++;
                         
-                        string relativePath = entry.FullName.Replace('/', '\\');
+                        string relativePath = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
 
                         string destPath = Path.GetFullPath(Path.Combine(targetDir, relativePath));
 

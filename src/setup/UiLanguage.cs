@@ -38,7 +38,7 @@ namespace MIVELIA.StandaloneInstaller
 
         private static string FilePath(string targetDir)
         {
-            return Path.Combine(targetDir, @"PdfCraftData\app.ron");
+            return Path.Combine(targetDir, Config.LangFile.Replace('\\', Path.DirectorySeparatorChar));
         }
 
         public static string ReadCurrent(string targetDir)
