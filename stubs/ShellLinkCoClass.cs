@@ -1,5 +1,5 @@
 // Stand-in for the Windows shell's link object (CLSID_ShellLink), built in place of
-// src/App_Install/ShellLinkCoClass.cs where the OS is not Windows: Save writes the
+// src/ShellLinkCoClass.cs where the OS is not Windows: Save writes the
 // link's path, working folder, icon and description as plain text lines.
 using System;
 using System.IO;
