@@ -52,7 +52,7 @@ namespace MIVELIA.StandaloneInstaller
                 langItems.Add(new KeyValuePair<string, string>(detected, "Giữ nguyên (" + detected + ")"));
             }
 
-            string current = detected ?? "vi";
+            string current = detected ?? Config.LangDefault;
             cboLang.Items.Clear();
             int select = 0;
             for (int i = 0; i < langItems.Count; i++)
@@ -198,7 +198,7 @@ namespace MIVELIA.StandaloneInstaller
                 dpiScale = 1f;
             }
             this.AutoScaleMode = AutoScaleMode.None; // everything is scaled by S() explicitly
-            this.Text = string.Format("MIVELIA Setup - {0} v{1}", "MIVELIA PDF Editor", "0.21.1.2");
+            this.Text = string.Format("MIVELIA Setup - {0} v{1}", Config.AppName, Config.AppVersion);
             int extra = UiLanguage.Enabled ? 36 : 0;
             this.ClientSize = new Size(S(545), S(350 + extra));
             this.FormBorderStyle = FormBorderStyle.FixedDialog;
@@ -241,7 +241,7 @@ namespace MIVELIA.StandaloneInstaller
 
             Label lblAppTitle = new Label
             {
-                Text = "MIVELIA PDF Editor",
+                Text = Config.AppName,
                 Font = new Font("Segoe UI", 13.5F, FontStyle.Bold, GraphicsUnit.Point),
                 ForeColor = Color.White,
                 Location = new Point(S(72), S(12)),
@@ -510,7 +510,7 @@ namespace MIVELIA.StandaloneInstaller
                     this,
                     string.Format("{0} đang mở từ thư mục cài.\n\n" +
                         "Đóng {0} (lưu tài liệu trước) rồi bấm 'Retry', hoặc 'Cancel' để dừng.",
-                        "MIVELIA PDF Editor"),
+                        Config.AppName),
                     "Ứng dụng đang chạy",
                     MessageBoxButtons.RetryCancel,
                     MessageBoxIcon.Warning);
@@ -559,7 +559,7 @@ namespace MIVELIA.StandaloneInstaller
                         isCompleted = true;
                         progressBar.Value = 100;
                         lblStatus.Text = string.Format("✓ Đã cài {0} v{1}. Mở từ lối tắt \"{2}\" trên Desktop hoặc Start Menu ▸ MIVELIA.",
-                            "MIVELIA PDF Editor", "0.21.1.2", "MIVELIA PDF Editor");
+                            Config.AppName, Config.AppVersion, Config.ShortcutName);
                         lblStatus.ForeColor = Color.FromArgb(22, 101, 52);
                         if (InstallerEngine.LanguageWarning != null)
                         {
@@ -579,7 +579,7 @@ namespace MIVELIA.StandaloneInstaller
                         {
                             try
                             {
-                                string exePath = Path.Combine(targetDir, "MIVELIAPdfEditor.exe");
+                                string exePath = Path.Combine(targetDir, Config.Exe);
                                 Process.Start(new ProcessStartInfo(exePath)
                                 {
                                     WorkingDirectory = targetDir,
