@@ -220,7 +220,7 @@ namespace MIVELIA.StandaloneInstaller
                 catch { }
             }
 
-            // 1. Header Banner
+            // Header Banner
             Panel pnlHeader = new Panel
             {
                 Dock = DockStyle.Top,
@@ -276,7 +276,7 @@ namespace MIVELIA.StandaloneInstaller
                 lblBadge.Location = new Point(pnlHeader.ClientSize.Width - lblBadge.PreferredWidth - S(20), S(15));
             };
 
-            // 2. Install Folder Selection Panel
+            // Install Folder Selection Panel
             Label lblDestTitle = new Label
             {
                 Text = "Thư mục cài đặt:",
@@ -329,7 +329,7 @@ namespace MIVELIA.StandaloneInstaller
                 };
             }
 
-            // 3. Warning if app is running, status, progress bar
+            // Warning if app is running, status, progress bar
             lblRunning = new Label
             {
                 Text = "⚠ MIVELIA PDF Editor đang mở. Hãy đóng ứng dụng trước khi cài để cập nhật trọn vẹn.",
@@ -360,7 +360,7 @@ namespace MIVELIA.StandaloneInstaller
                 Size = new Size(S(505), S(22))
             };
 
-            // 4. Checkbox options
+            // Checkbox options
             chkShortcuts = new CheckBox
             {
                 Text = "Tạo lối tắt trên Desktop và Start Menu (mục MIVELIA)",
@@ -396,7 +396,7 @@ namespace MIVELIA.StandaloneInstaller
             };
             linkWeb.LinkClicked += (s, e) => OpenUrl("https://portal.example/editor");
 
-            // 5. Install Action Buttons
+            // Install Action Buttons
             btnGuide = new Button
             {
                 Text = "Hướng dẫn",
